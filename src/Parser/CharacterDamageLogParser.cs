@@ -1,0 +1,171 @@
+namespace Ixsarix.Pegasus.IO.Parser
+{
+    using System;
+    using System.IO;
+
+    using uneX.Hurricane.Extensions;
+    using uneX.Hurricane.IO.Parser;
+
+    /// <summary>
+    /// Follows the per-character log file "&lt;name&gt;_00.log" under the log folder and raises one
+    /// event per finished target block.
+    /// </summary>
+    public class CharacterDamageLogParser : ICharacterDamageLogParser
+    {
+        private string _characterName;
+        private readonly string _logPath;
+
+        private TailParser _tailParser;
+
+        public string CharacterName { get { return _characterName; } }
+
+        public CharacterDamageLogParser(string characterName, string logPath)
+        {
+            _characterName = characterName;
+            _logPath = logPath;
+
+            _characterName = characterName;
+            // Builds the first tail parser, so IsEnabled can be used as soon as the constructor
+            // returns.
+            ChangeCharacter(characterName);
+        }
+
+        public void ChangeCharacter(string characterName)
+        {
+            var file = System.IO.Path.Combine(_logPath, $"{characterName}_00.log");
+
+            // Unhooks the old parser first, so a switched character never gets events raised from
+            // the previous file.
+            if (_tailParser != null) { _tailParser.OnChange -= DamageLogParser_OnChange; }
+
+            _characterName = characterName;
+            _tailParser = new TailParser(file);
+            _tailParser.OnChange += DamageLogParser_OnChange;
+        }
+
+        public delegate void CharDamageLogUpdate(CharacterDamageInformation characterDamageInformation);
+
+        private void DamageLogParser_OnChange(byte[] buffer, string text)
+        {
+            ProcessCharDamageLogData(text);
+        }
+
+        public event CharDamageLogUpdate OnCharDamageLogUpdate;
+
+        /// <summary>
+        /// Switching character makes a new tail parser, so the enabled state must be set again
+        /// after each ChangeCharacter call.
+        /// </summary>
+        public bool IsEnabled { get { return _tailParser.IsEnabled; } set { _tailParser.IsEnabled = value; } }
+
+        /// <summary>
+        /// System and damage values build up across lines, so a block split over two change
+        /// notifications is sent as two partial events.
+        /// </summary>
+        private void ProcessCharDamageLogData(string data)
+        {
+            var currentCharacterSystem = new CharacterSystem();
+            var currentCharacterDamage = new CharacterDamage
+            {
+                Kind = string.Empty,
+                Armor = new DamageInfo(),
+                Psi = new DamageInfo(),
+                Shield = new DamageInfo(),
+                Skill = new DamageInfo()
+            };
+
+            foreach (var lineData in data.Split('\n'))
+            {
+                var dataToProcess = lineData;
+                // The prefix test ignores case, but the Replace below only strips an upper-case
+                // "CHARACTER SYSTEM:", so a mixed-case prefix stays in the text.
+                if (lineData.Left(17).ToLower() == "Character System:".ToLower())
+                {
+                    dataToProcess = lineData.Replace("Character System:".ToUpper(), "");
+                    currentCharacterSystem.Acceleration = GetCharacterSystemValue(dataToProcess, "Acceleration", " ");
+                    currentCharacterSystem.Speed = GetCharacterSystemValue(dataToProcess, "Speed", " ");
+                    currentCharacterSystem.Jump = GetCharacterSystemValue(dataToProcess, "Jump");
+                    currentCharacterSystem.PsiPool = GetCharacterSystemValue(dataToProcess, "PsiPool");
+                    currentCharacterSystem.StaminaPool = GetCharacterSystemValue(dataToProcess, "StaminaPool");
+                    currentCharacterSystem.StaminaGain = GetCharacterSystemValue(dataToProcess, "StaminaGain");
+                    currentCharacterSystem.PsiGain = GetCharacterSystemValue(dataToProcess, "PsiGain");
+                    currentCharacterSystem.MinTarget = GetCharacterSystemValue(dataToProcess, "MinTarget", ",");
+                    currentCharacterSystem.MaxTarget = GetCharacterSystemValue(dataToProcess, "MaxTarget", ",");
+                    currentCharacterSystem.TargetSpeed = GetCharacterSystemValue(dataToProcess, "TargetSpeed");
+                }
+
+                // Numbers have the dot replaced by a comma before float.Parse, so they only parse
+                // as meant under a culture with a comma decimal separator.
+                if (dataToProcess.ToUpper().Contains(" TARGET "))
+                {
+                    currentCharacterDamage.Modification = float.Parse(dataToProcess.Extract("Damage: ", " Target").Replace(".", ","));
+                    currentCharacterDamage.Kind = dataToProcess.Extract("Target ", " HitZone");
+                    currentCharacterDamage.Target = int.Parse(dataToProcess.Extract("HitZone ", " -"));
+                }
+                if (dataToProcess.ToUpper().Contains("BY PSI"))
+                {
+                    currentCharacterDamage.Psi.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
+                    currentCharacterDamage.Psi.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
+                    currentCharacterDamage.Psi.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                }
+                if (dataToProcess.ToUpper().Contains("BY SHIELD"))
+                {
+                    currentCharacterDamage.Shield.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
+                    currentCharacterDamage.Shield.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
+                    currentCharacterDamage.Shield.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                }
+                if (dataToProcess.ToUpper().Contains("BY PLAYER ARMOR"))
+                {
+                    currentCharacterDamage.Armor.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
+                    currentCharacterDamage.Armor.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
+                    currentCharacterDamage.Armor.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                }
+                if (dataToProcess.ToUpper().Contains("BY PLAYER SKILLS"))
+                {
+                    currentCharacterDamage.Skill.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
+                    currentCharacterDamage.Skill.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
+                    currentCharacterDamage.Skill.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                }
+
+                // Zero counts as Healing here, but a zero modification is never sent out.
+                currentCharacterDamage.ModificationKind = currentCharacterDamage.Modification < 0 ? ModificationKind.Damage : ModificationKind.Healing;
+
+                // The end-of-target line raises the event, yet the same object is sent again after
+                // the loop, so a handler can see one block twice.
+                if (dataToProcess.ToUpper().Contains("Results of this target".ToUpper()))
+                {
+                    if (OnCharDamageLogUpdate != null && currentCharacterDamage.Modification != 0)
+                    {
+                        OnCharDamageLogUpdate(new CharacterDamageInformation(_characterName, currentCharacterDamage, currentCharacterSystem));
+                    }
+                }
+            }
+
+            // Sends whatever is left after the last line, including a block that has no closing
+            // results line.
+            currentCharacterDamage.ModificationKind = currentCharacterDamage.Modification < 0 ? ModificationKind.Damage : ModificationKind.Healing;
+            if (OnCharDamageLogUpdate != null && currentCharacterDamage.Modification != 0)
+            {
+                OnCharDamageLogUpdate(new CharacterDamageInformation(_characterName, currentCharacterDamage, currentCharacterSystem));
+            }
+        }
+
+        private static float GetCharacterSystemValue(string splitData, string searchString)
+        {
+            return GetCharacterSystemValue(splitData, searchString, string.Empty);
+        }
+
+        /// <summary>
+        /// The key has to start the text, so fields later in the same line give 0. An empty
+        /// terminator takes the rest of the line.
+        /// </summary>
+        private static float GetCharacterSystemValue(string splitData, string searchString, string terminationString)
+        {
+            if (splitData.Left(searchString.Length).ToUpper() == searchString.ToUpper())
+            {
+                return float.Parse(splitData.Extract(searchString.ToUpper(), terminationString).Replace(".", ","));
+            }
+            return 0;
+        }
+    }
+}
