@@ -54,11 +54,11 @@ namespace Ixsarix.Pegasus.IO.Parser
                         // Searching in the upper-cased line also upper-cases the value; for the
                         // attacker, on the line above, the original case is kept.
                         weaponId = int.Parse(line.ToUpper().Extract("WeaponID ".ToUpper(), ","));
-                        // These numbers keep their dot and go to float.Parse unchanged, unlike the
-                        // DoT and instant values below.
-                        damageFactor = float.Parse(line.ToUpper().Extract("DmgFac ".ToUpper(), ","));
-                        energyValue = float.Parse(line.ToUpper().Extract("Energy ".ToUpper(), ","));
-                        effectValue = float.Parse(line.ToUpper().Extract("Effect ".ToUpper(), ","));
+                        // The dot becomes a comma before float.Parse, as for the DoT and instant
+                        // values below.
+                        damageFactor = float.Parse(line.ToUpper().Extract("DmgFac ".ToUpper(), ",").Replace('.', ','));
+                        energyValue = float.Parse(line.ToUpper().Extract("Energy ".ToUpper(), ",").Replace('.', ','));
+                        effectValue = float.Parse(line.ToUpper().Extract("Effect ".ToUpper(), ",").Replace('.', ','));
                     }
                 }
                 if (line.Left(11).ToUpper() == "DamageCause".ToUpper())

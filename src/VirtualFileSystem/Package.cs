@@ -63,11 +63,11 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 {
                     var chunk = new PackageChunk(_fileStream, tocPointer);
 
-                    // Entries are keyed by the stored name as is, while reads and writes look up
-                    // the lowercase key.
+                    // Entries are keyed by the lowercase stored name, the key that reads and writes
+                    // look up.
                     var path = VfsHelper.NormalizePath(chunk.Name).ToLower();
 
-                    _tableOfContents.Add(chunk.Name, new PackageFile
+                    _tableOfContents.Add(chunk.Name.ToLower(), new PackageFile
                     {
                         Filename = path,
                         Size = chunk.DataSize,

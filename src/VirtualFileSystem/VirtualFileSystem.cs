@@ -667,15 +667,16 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         {
             this.WaitForLoad();
             // Keys are looked up again with no layer, so each path gives the entity from the
-            // highest layer that has it; Distinct then removes the duplicate entries.
+            // highest layer that has it; Distinct then removes the duplicate entities before they
+            // are wrapped.
             var fileList = _tableOfContents.Values
                 .SelectMany(value => value.Keys).ToList()
                 .AsParallel()
                 .Select(x => this.GetEntity(x))
                 .Where(file => file != null)
+                .Distinct()
                 .OrderBy(file => file.Path)
-                .Select(file => new VirtualFileInformation(file))
-                .Distinct();
+                .Select(file => new VirtualFileInformation(file));
 
             return fileList.ToList();
         }
