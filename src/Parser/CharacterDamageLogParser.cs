@@ -59,8 +59,9 @@ namespace Ixsarix.Pegasus.IO.Parser
         public bool IsEnabled { get { return _tailParser.IsEnabled; } set { _tailParser.IsEnabled = value; } }
 
         /// <summary>
-        /// System and damage values build up across lines, so a block split over two change
-        /// notifications is sent as two partial events.
+        /// System values build up across lines and carry on from block to block; each target block
+        /// gets its own damage values, and a block split over two change notifications is sent as
+        /// two partial events.
         /// </summary>
         private void ProcessCharDamageLogData(string data)
         {
@@ -77,11 +78,11 @@ namespace Ixsarix.Pegasus.IO.Parser
             foreach (var lineData in data.Split('\n'))
             {
                 var dataToProcess = lineData;
-                // The prefix test ignores case, but the Replace below only strips an upper-case
-                // "CHARACTER SYSTEM:", so a mixed-case prefix stays in the text.
+                // The prefix is matched whatever its case; the line is upper-cased before it is
+                // stripped, as the value lookups compare upper-cased keys.
                 if (lineData.Left(17).ToLower() == "Character System:".ToLower())
                 {
-                    dataToProcess = lineData.Replace("Character System:".ToUpper(), "");
+                    dataToProcess = lineData.ToUpper().Replace("Character System:".ToUpper(), "");
                     currentCharacterSystem.Acceleration = GetCharacterSystemValue(dataToProcess, "Acceleration", " ");
                     currentCharacterSystem.Speed = GetCharacterSystemValue(dataToProcess, "Speed", " ");
                     currentCharacterSystem.Jump = GetCharacterSystemValue(dataToProcess, "Jump");
@@ -130,14 +131,15 @@ namespace Ixsarix.Pegasus.IO.Parser
                 // Zero counts as Healing here, but a zero modification is never sent out.
                 currentCharacterDamage.ModificationKind = currentCharacterDamage.Modification < 0 ? ModificationKind.Damage : ModificationKind.Healing;
 
-                // The end-of-target line raises the event, yet the same object is sent again after
-                // the loop, so a handler can see one block twice.
+                // The end-of-target line raises the event, then a new block starts, so each block
+                // is sent once with its own values.
                 if (dataToProcess.ToUpper().Contains("Results of this target".ToUpper()))
                 {
                     if (OnCharDamageLogUpdate != null && currentCharacterDamage.Modification != 0)
                     {
                         OnCharDamageLogUpdate(new CharacterDamageInformation(_characterName, currentCharacterDamage, currentCharacterSystem));
                     }
+                    currentCharacterDamage = new CharacterDamage { Kind = string.Empty, Armor = new DamageInfo(), Psi = new DamageInfo(), Shield = new DamageInfo(), Skill = new DamageInfo() };
                 }
             }
 

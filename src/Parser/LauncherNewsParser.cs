@@ -87,7 +87,7 @@ namespace Ixsarix.Pegasus.IO.Parser
 
         /// <summary>
         /// In the English form the first field goes to the month argument. For "03/15/2010 10:30pm"
-        /// the result is 15 March, 10:30.
+        /// the result is 15 March, 22:30; a time without "am" or "pm" is kept as it is.
         /// </summary>
         private static DateTime ConvertToDateTime(string ixsarixTimeStamp, string separator = "-", bool isEnglish = true)
         {
@@ -99,15 +99,20 @@ namespace Ixsarix.Pegasus.IO.Parser
             var secondTimeStamp = time.Extract(string.Empty, ":");
             var millisecondTimeStamp = time.Extract(secondTimeStamp + ":", string.Empty);
 
-            // The am and pm markers are removed but the hour is not changed, so "10:30pm" gives
-            // 10:30.
+            // With "pm" the hour is twelve later and with "am" 12 is 0, so "10:30pm" gives 22:30
+            // and "12:15am" 0:15; the markers are then removed.
+            var hour = int.Parse(secondTimeStamp);
+            if (millisecondTimeStamp.Contains("am") || millisecondTimeStamp.Contains("pm"))
+            {
+                hour = hour % 12 + (millisecondTimeStamp.Contains("pm") ? 12 : 0);
+            }
             millisecondTimeStamp = millisecondTimeStamp.Replace("pm", string.Empty).Replace("am", string.Empty);
 
             if (!isEnglish)
             {
-                return new DateTime(int.Parse(year), int.Parse(month), int.Parse(day), int.Parse(secondTimeStamp), int.Parse(millisecondTimeStamp), 0);
+                return new DateTime(int.Parse(year), int.Parse(month), int.Parse(day), hour, int.Parse(millisecondTimeStamp), 0);
             }
-            return new DateTime(int.Parse(year), int.Parse(day), int.Parse(month), int.Parse(secondTimeStamp), int.Parse(millisecondTimeStamp), 0);
+            return new DateTime(int.Parse(year), int.Parse(day), int.Parse(month), hour, int.Parse(millisecondTimeStamp), 0);
         }
     }
 }

@@ -3,8 +3,8 @@ using System;
 namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 {
     /// <summary>
-    /// Reads entries from an archive; in mem-safe mode the package is opened and disposed on every
-    /// call.
+    /// Reads and deletes entries of an archive; in mem-safe mode the package is opened and
+    /// disposed on every call.
     /// </summary>
     public class PackageFileProcessor : IVirtualFileSystemProcessor, IDisposable
     {
@@ -38,24 +38,26 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         {
             try
             {
-                return DoStuff(source, (package) =>
-                {
-                    // Drops the first two backslash-separated parts, so the path needs at least
-                    // two separators or the array size goes negative.
-                    var parts = filePath.Split('\\');
-                    var parts2 = new string[parts.Length - 2];
-
-                    Array.Copy(parts, 2, parts2, 0, parts2.Length);
-                    filePath = string.Join("\\", parts2);
-
-                    return package.ReadFileContent(filePath);
-                });
+                return DoStuff(source, (package) => package.ReadFileContent(GetEntryName(filePath)));
             }
             catch (Exception)
             {
                 Dispose();
             }
             return null;
+        }
+
+        /// <summary>
+        /// Drops the first two backslash-separated parts, so the path needs at least two
+        /// separators or the array size goes negative.
+        /// </summary>
+        private static string GetEntryName(string filePath)
+        {
+            var parts = filePath.Split('\\');
+            var parts2 = new string[parts.Length - 2];
+
+            Array.Copy(parts, 2, parts2, 0, parts2.Length);
+            return string.Join("\\", parts2);
         }
 
         private T DoStuff<T>(string source, Func<Package, T> action)
@@ -149,8 +151,13 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 
         public void Delete(string source, string filePath)
         {
-            // Throws when no package is held, as in mem-safe mode between calls.
-            _package.DeleteFile(filePath);
+            // Deletes the entry and writes the archive, opening it from source where none is held.
+            DoStuff(source, (package) =>
+            {
+                package.DeleteFile(GetEntryName(filePath));
+                package.Flush();
+                return true;
+            });
         }
 
 

@@ -468,7 +468,8 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         }
 
         /// <summary>
-        /// With None, the path is deleted from all three layers, not just the first match.
+        /// With None, the path is deleted from all three layers, not just the first match, and
+        /// taken out of the table.
         /// </summary>
         public void Delete(string fileName, VirtualFileSystemEntityType layer = VirtualFileSystemEntityType.None)
         {
@@ -483,6 +484,8 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 var entity = this.GetEntity(fileName, layer);
                 entity?.Delete();
             }
+
+            this.RemoveEntityFromToc(fileName, layer);
         }
 
         /// <summary>
@@ -575,7 +578,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
             this.WaitForLoad();
 
             // Events are paused during the write so this class's own write does not come back as a
-            // watcher event. They are turned back on afterwards even if tracking was off.
+            // watcher event. Afterwards they follow TrackExternalChanges again.
             if (_fileSystemWatcher != null)
             {
                 _fileSystemWatcher.EnableRaisingEvents = false;
@@ -592,7 +595,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 if (this.TrackExternalChanges)
                     this.OnEntityHasChanged?.Invoke(this, new VirtualFileSystemEntityChangedEventArgs()
                     {
-                        Action = VirtualFileSystemEntityAction.Created,
+                        Action = VirtualFileSystemEntityAction.Updated,
                         FileSystem = this,
                         Layer = VirtualFileSystemEntityType.UnderlyingFileSystemEntity,
                         File = entity.Path
@@ -626,7 +629,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 {
                     this.OnEntityHasChanged?.Invoke(this, new VirtualFileSystemEntityChangedEventArgs()
                     {
-                        Action = VirtualFileSystemEntityAction.Updated,
+                        Action = VirtualFileSystemEntityAction.Created,
                         FileSystem = this,
                         Layer = VirtualFileSystemEntityType.UnderlyingFileSystemEntity,
                         File = virtualFileSystemEntity.Path
@@ -636,7 +639,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 
             if (_fileSystemWatcher != null)
             {
-                _fileSystemWatcher.EnableRaisingEvents = true;
+                _fileSystemWatcher.EnableRaisingEvents = TrackExternalChanges;
             }
         }
 
@@ -659,7 +662,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 
             if (_fileSystemWatcher != null)
             {
-                _fileSystemWatcher.EnableRaisingEvents = true;
+                _fileSystemWatcher.EnableRaisingEvents = TrackExternalChanges;
             }
         }
 

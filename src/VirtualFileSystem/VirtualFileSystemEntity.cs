@@ -49,8 +49,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 
         public void Delete()
         {
-            // Passes FileName, not Path, as the path to delete.
-            Processor.Delete(Source, FileName);
+            Processor.Delete(Source, Path);
         }
     }
 }

@@ -94,16 +94,17 @@ namespace Ixsarix.Pegasus.IO.Tests
             parser.OnCharDamageLogUpdate += updates.Add;
             parser.IsEnabled = true;
 
-            File.AppendAllText(alice, "Damage: -25.5 Target Head HitZone 2 - hit\n" +
-                                      "Damage: 10.5 (by Psi) Reduction: 1.5 - 20.5 Percentage\nResults of this target\n");
+            File.AppendAllText(alice, "Character System:PsiPool120.5\nDamage: -25.5 Target Head HitZone 2 - hit\n" +
+                                      "Damage: 10.5 (by Psi) Reduction: 1.5 - 20.5 Percentage\nResults of this target\n" +
+                                      "Damage: -3.5 Target Leg HitZone 4 - hit\nResults of this target\n");
 
             var first = Next(updates);
+            var second = Next(updates);
+            Assert.False(updates.TryTake(out _, 1000));
             var damage = first.Damage;
             Assert.Equal(("Alice", -25.5f, ModificationKind.Damage, "Head", 2), (first.Name, damage.Modification, damage.ModificationKind, damage.Kind, damage.Target));
             Assert.Equal((10.5f, 1.5f, 20.5f), (damage.Psi.Damage, damage.Psi.Reduction, damage.Psi.Percentage));
-            while (updates.TryTake(out _, 500))
-            {
-            }
+            Assert.Equal((-3.5f, "Leg", 4, 0f, 120.5f), (second.Damage.Modification, second.Damage.Kind, second.Damage.Target, second.Damage.Psi.Damage, second.System.PsiPool));
 
             parser.ChangeCharacter("Bob");
             parser.IsEnabled = true;
@@ -112,10 +113,7 @@ namespace Ixsarix.Pegasus.IO.Tests
 
             var healing = Next(updates);
             Assert.Equal(("Bob", 7.5f, ModificationKind.Healing), (healing.Name, healing.Damage.Modification, healing.Damage.ModificationKind));
-            while (updates.TryTake(out var update, 1000))
-            {
-                Assert.Equal(7.5f, update.Damage.Modification);
-            }
+            Assert.False(updates.TryTake(out _, 1000));
             parser.IsEnabled = false;
         }
 
@@ -125,13 +123,14 @@ namespace Ixsarix.Pegasus.IO.Tests
             var file = Path.Combine(Folder, "news.html");
             File.WriteAllText(file, "<html><body><div>Server version: 241</div>" +
                                     "<div class='newshl'>First</div><div class='newstxt'>Line one<br />Line two</div><div class='newsfoot'>03/15/2010 10:30pm</div>" +
-                                    "<div class='newshl'>Second</div><div class='newstxt'>Text</div><div class='newsfoot'>16.03.2010 11:45</div></body></html>", Encoding.Default);
+                                    "<div class='newshl'>Second</div><div class='newstxt'>Text</div><div class='newsfoot'>16.03.2010 18:05</div>" +
+                                    "<div class='newshl'>Third</div><div class='newstxt'>More</div><div class='newsfoot'>03/17/2010 12:15am</div></body></html>", Encoding.Default);
 
             var items = new LauncherNewsParser().Parse(file).ToList();
 
-            Assert.Equal(new[] { "First", "Second" }, items.Select(item => item.Title));
-            Assert.Equal(new[] { "Line one" + Environment.NewLine + "Line two", "Text" }, items.Select(item => item.Content));
-            Assert.Equal(new[] { new DateTime(2010, 3, 15, 10, 30, 0), new DateTime(2010, 3, 16, 11, 45, 0) }, items.Select(item => item.TimeStamp));
+            Assert.Equal(new[] { "First", "Second", "Third" }, items.Select(item => item.Title));
+            Assert.Equal(new[] { "Line one" + Environment.NewLine + "Line two", "Text", "More" }, items.Select(item => item.Content));
+            Assert.Equal(new[] { new DateTime(2010, 3, 15, 22, 30, 0), new DateTime(2010, 3, 16, 18, 5, 0), new DateTime(2010, 3, 17, 0, 15, 0) }, items.Select(item => item.TimeStamp));
             Assert.All(items, item => Assert.Equal(241, item.PatchLevel));
         }
 

@@ -76,10 +76,13 @@ namespace Ixsarix.Pegasus.IO.Tests
             using (var package = new Package(Path.Combine(Folder, "data.pak")))
             {
                 package.WriteFileContent(@"inner\item.txt", Bytes("item"));
+                package.WriteFileContent(@"inner\keep.txt", Bytes("kept"));
             }
 
+            var changes = new BlockingCollection<VirtualFileSystemEntityChangedEventArgs>();
             using (var fileSystem = new VirtualFileSystem(Folder, keepInMemory))
             {
+                fileSystem.OnEntityHasChanged += (sender, e) => changes.Add(e);
                 Assert.Equal("loose", Text(fileSystem.Get("sub/loose.txt")));
                 Assert.Equal("packed", Text(fileSystem.Get("sub/packed.txt")));
                 Assert.Equal("item", Text(fileSystem.Get("data/inner/item.txt")));
@@ -89,6 +92,7 @@ namespace Ixsarix.Pegasus.IO.Tests
                 Assert.Equal(new[]
                 {
                     @"\data\inner\item.txt PackageItemEntity 4",
+                    @"\data\inner\keep.txt PackageItemEntity 4",
                     @"\sub\loose.txt UnderlyingFileSystemEntity 5",
                     @"\sub\packed.txt SinglePackedEntity 6"
                 }, files);
@@ -96,10 +100,28 @@ namespace Ixsarix.Pegasus.IO.Tests
                 fileSystem.Set("new/dir/file.txt", Bytes("new"));
                 Assert.Equal("new", File.ReadAllText(Path.Combine(Folder, "new", "dir", "file.txt")));
                 Assert.Equal("new", Text(fileSystem.Get("new/dir/file.txt")));
+                // Without tracking, Set leaves the watcher off.
+                File.WriteAllText(Path.Combine(Folder, "outside.txt"), "outside");
+                Assert.False(changes.TryTake(out _, 1000));
 
                 // Without a layer, the path is deleted from every layer that holds it.
                 fileSystem.Delete("sub/loose.txt");
                 Assert.Equal(new[] { "pak_packed.txt" }, Directory.GetFiles(sub).Select(Path.GetFileName));
+                Assert.Null(fileSystem.Get("sub/loose.txt"));
+
+                fileSystem.Delete("data/inner/item.txt");
+                Assert.Equal("kept", Text(fileSystem.Get("data/inner/keep.txt")));
+                Assert.Equal(new[]
+                {
+                    @"\data\inner\keep.txt PackageItemEntity 4",
+                    @"\new\dir\file.txt UnderlyingFileSystemEntity 3",
+                    @"\sub\packed.txt SinglePackedEntity 6"
+                }, fileSystem.GetFileList().Select(file => $"{file.FilePath} {file.Type} {file.Size}"));
+            }
+
+            using (var package = new Package(Path.Combine(Folder, "data.pak")))
+            {
+                Assert.Equal(new[] { @"\inner\keep.txt:4" }, Entries(package));
             }
 
             Assert.Throws<ArgumentNullException>(() => new VirtualFileSystem().Load());
@@ -113,6 +135,9 @@ namespace Ixsarix.Pegasus.IO.Tests
             using (var fileSystem = new VirtualFileSystem(Folder, false, true))
             {
                 fileSystem.OnEntityHasChanged += (sender, e) => changes.Add(e);
+                fileSystem.Set("old.txt", Bytes("old"));
+                fileSystem.Set("brandnew.txt", Bytes("brand new"));
+                Assert.Equal(new[] { (VirtualFileSystemEntityAction.Updated, @"\old.txt"), (VirtualFileSystemEntityAction.Created, @"\brandnew.txt") }, new[] { Next(changes), Next(changes) }.Select(e => (e.Action, e.File)));
                 Assert.Equal("old", Text(fileSystem.Get("old.txt")));
 
                 File.WriteAllText(Path.Combine(Folder, "new.txt"), "new");
