@@ -66,14 +66,7 @@ namespace Ixsarix.Pegasus.IO.Parser
         private void ProcessCharDamageLogData(string data)
         {
             var currentCharacterSystem = new CharacterSystem();
-            var currentCharacterDamage = new CharacterDamage
-            {
-                Kind = string.Empty,
-                Armor = new DamageInfo(),
-                Psi = new DamageInfo(),
-                Shield = new DamageInfo(),
-                Skill = new DamageInfo()
-            };
+            var currentCharacterDamage = NewCharacterDamage();
 
             foreach (var lineData in data.Split('\n'))
             {
@@ -139,7 +132,7 @@ namespace Ixsarix.Pegasus.IO.Parser
                     {
                         OnCharDamageLogUpdate(new CharacterDamageInformation(_characterName, currentCharacterDamage, currentCharacterSystem));
                     }
-                    currentCharacterDamage = new CharacterDamage { Kind = string.Empty, Armor = new DamageInfo(), Psi = new DamageInfo(), Shield = new DamageInfo(), Skill = new DamageInfo() };
+                    currentCharacterDamage = NewCharacterDamage();
                 }
             }
 
@@ -150,6 +143,18 @@ namespace Ixsarix.Pegasus.IO.Parser
             {
                 OnCharDamageLogUpdate(new CharacterDamageInformation(_characterName, currentCharacterDamage, currentCharacterSystem));
             }
+        }
+
+        private static CharacterDamage NewCharacterDamage()
+        {
+            return new CharacterDamage
+            {
+                Kind = string.Empty,
+                Armor = new DamageInfo(),
+                Psi = new DamageInfo(),
+                Shield = new DamageInfo(),
+                Skill = new DamageInfo()
+            };
         }
 
         private static float GetCharacterSystemValue(string splitData, string searchString)
