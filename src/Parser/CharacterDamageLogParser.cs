@@ -1,6 +1,7 @@
 namespace Ixsarix.Pegasus.IO.Parser
 {
     using System;
+    using System.Globalization;
     using System.IO;
 
     using uneX.Hurricane.Extensions;
@@ -12,6 +13,12 @@ namespace Ixsarix.Pegasus.IO.Parser
     /// </summary>
     public class CharacterDamageLogParser : ICharacterDamageLogParser
     {
+        /// <summary>
+        /// The values are read with the comma that replaces their dot as the decimal separator,
+        /// whatever the machine's culture.
+        /// </summary>
+        private static readonly NumberFormatInfo DecimalComma = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
         private string _characterName;
         private readonly string _logPath;
 
@@ -88,37 +95,37 @@ namespace Ixsarix.Pegasus.IO.Parser
                     currentCharacterSystem.TargetSpeed = GetCharacterSystemValue(dataToProcess, "TargetSpeed");
                 }
 
-                // Numbers have the dot replaced by a comma before float.Parse, so they only parse
-                // as meant under a culture with a comma decimal separator.
+                // Numbers have the dot replaced by a comma, which float.Parse takes as the decimal
+                // separator under any culture.
                 if (dataToProcess.ToUpper().Contains(" TARGET "))
                 {
-                    currentCharacterDamage.Modification = float.Parse(dataToProcess.Extract("Damage: ", " Target").Replace(".", ","));
+                    currentCharacterDamage.Modification = float.Parse(dataToProcess.Extract("Damage: ", " Target").Replace(".", ","), DecimalComma);
                     currentCharacterDamage.Kind = dataToProcess.Extract("Target ", " HitZone");
                     currentCharacterDamage.Target = int.Parse(dataToProcess.Extract("HitZone ", " -"));
                 }
                 if (dataToProcess.ToUpper().Contains("BY PSI"))
                 {
-                    currentCharacterDamage.Psi.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
-                    currentCharacterDamage.Psi.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
-                    currentCharacterDamage.Psi.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                    currentCharacterDamage.Psi.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Psi.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Psi.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","), DecimalComma);
                 }
                 if (dataToProcess.ToUpper().Contains("BY SHIELD"))
                 {
-                    currentCharacterDamage.Shield.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
-                    currentCharacterDamage.Shield.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
-                    currentCharacterDamage.Shield.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                    currentCharacterDamage.Shield.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Shield.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Shield.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","), DecimalComma);
                 }
                 if (dataToProcess.ToUpper().Contains("BY PLAYER ARMOR"))
                 {
-                    currentCharacterDamage.Armor.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
-                    currentCharacterDamage.Armor.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
-                    currentCharacterDamage.Armor.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                    currentCharacterDamage.Armor.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Armor.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Armor.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","), DecimalComma);
                 }
                 if (dataToProcess.ToUpper().Contains("BY PLAYER SKILLS"))
                 {
-                    currentCharacterDamage.Skill.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","));
-                    currentCharacterDamage.Skill.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","));
-                    currentCharacterDamage.Skill.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","));
+                    currentCharacterDamage.Skill.Damage = float.Parse(dataToProcess.Extract("Damage: ", " (").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Skill.Reduction = float.Parse(dataToProcess.Extract("Reduction: ", " -").Replace(".", ","), DecimalComma);
+                    currentCharacterDamage.Skill.Percentage = float.Parse(dataToProcess.Extract("- ", " Percentage").Replace(".", ","), DecimalComma);
                 }
 
                 // Zero counts as Healing here, but a zero modification is never sent out.
@@ -170,7 +177,7 @@ namespace Ixsarix.Pegasus.IO.Parser
         {
             if (splitData.Left(searchString.Length).ToUpper() == searchString.ToUpper())
             {
-                return float.Parse(splitData.Extract(searchString.ToUpper(), terminationString).Replace(".", ","));
+                return float.Parse(splitData.Extract(searchString.ToUpper(), terminationString).Replace(".", ","), DecimalComma);
             }
             return 0;
         }

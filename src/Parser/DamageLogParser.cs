@@ -1,5 +1,7 @@
 namespace Ixsarix.Pegasus.IO.Parser
 {
+    using System.Globalization;
+
     using uneX.Hurricane.Extensions;
     using uneX.Hurricane.IO.Parser;
 
@@ -8,6 +10,12 @@ namespace Ixsarix.Pegasus.IO.Parser
     /// </summary>
     public class DamageLogParser : TailParser, IDamageLogParser
     {
+        /// <summary>
+        /// The values are read with the comma that replaces their dot as the decimal separator,
+        /// whatever the machine's culture.
+        /// </summary>
+        private static readonly NumberFormatInfo DecimalComma = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
         public delegate void DamageLogUpdate(ExternalDamageInformation damageInformation);
 
         public event DamageLogUpdate OnDamageLogUpdate;
@@ -56,9 +64,9 @@ namespace Ixsarix.Pegasus.IO.Parser
                         weaponId = int.Parse(line.ToUpper().Extract("WeaponID ".ToUpper(), ","));
                         // The dot becomes a comma before float.Parse, as for the DoT and instant
                         // values below.
-                        damageFactor = float.Parse(line.ToUpper().Extract("DmgFac ".ToUpper(), ",").Replace('.', ','));
-                        energyValue = float.Parse(line.ToUpper().Extract("Energy ".ToUpper(), ",").Replace('.', ','));
-                        effectValue = float.Parse(line.ToUpper().Extract("Effect ".ToUpper(), ",").Replace('.', ','));
+                        damageFactor = float.Parse(line.ToUpper().Extract("DmgFac ".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        energyValue = float.Parse(line.ToUpper().Extract("Energy ".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        effectValue = float.Parse(line.ToUpper().Extract("Effect ".ToUpper(), ",").Replace('.', ','), DecimalComma);
                     }
                 }
                 if (line.Left(11).ToUpper() == "DamageCause".ToUpper())
@@ -78,66 +86,66 @@ namespace Ixsarix.Pegasus.IO.Parser
                     {
                         // The value sits between the colon and the comma, and the duration runs
                         // from "Duration: " to the end of the line.
-                        damageOverTime.Psi.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.Psi.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.Psi.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.Psi.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "DOT - XRR".ToUpper())
                     {
-                        damageOverTime.XRay.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.XRay.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.XRay.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.XRay.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "DOT - POR".ToUpper())
                     {
-                        damageOverTime.Poison.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.Poison.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.Poison.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.Poison.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "DOT - FIR".ToUpper())
                     {
-                        damageOverTime.Heat.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.Heat.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.Heat.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.Heat.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "DOT - ENR".ToUpper())
                     {
-                        damageOverTime.Energy.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.Energy.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.Energy.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.Energy.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "DOT - FCR".ToUpper())
                     {
-                        damageOverTime.Force.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.Force.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.Force.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.Force.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "DOT - PCR".ToUpper())
                     {
-                        damageOverTime.Pierce.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','));
-                        damageOverTime.Pierce.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','));
+                        damageOverTime.Pierce.Value = float.Parse(line.ToUpper().Extract(":".ToUpper(), ",").Replace('.', ','), DecimalComma);
+                        damageOverTime.Pierce.Duration = float.Parse(line.ToUpper().Extract("Duration: ".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - FUL".ToUpper())
                     {
-                        instantDamage.Psi = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.Psi = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - XRR".ToUpper())
                     {
-                        instantDamage.XRay = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.XRay = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - POR".ToUpper())
                     {
-                        instantDamage.Poison = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.Poison = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - FIR".ToUpper())
                     {
-                        instantDamage.Heat = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.Heat = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - ENR".ToUpper())
                     {
-                        instantDamage.Energy = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.Energy = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - FCR".ToUpper())
                     {
-                        instantDamage.Force = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.Force = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                     if (damageKind.ToUpper() == "INS - PCR".ToUpper())
                     {
-                        instantDamage.Pierce = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','));
+                        instantDamage.Pierce = float.Parse(line.ToUpper().Extract(":".ToUpper(), "").Replace('.', ','), DecimalComma);
                     }
                 }
 

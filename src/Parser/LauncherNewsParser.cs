@@ -93,7 +93,9 @@ namespace Ixsarix.Pegasus.IO.Parser
         {
             var day = ixsarixTimeStamp.Extract(string.Empty, separator);
             var month = ixsarixTimeStamp.Extract(day + separator, separator);
-            var year = ixsarixTimeStamp.Extract(month + separator, " ");
+            // The year is read after both fields, since the month can stand in the day too, as in
+            // "03/03/2010".
+            var year = ixsarixTimeStamp.Extract(day + separator + month + separator, " ");
 
             var time = ixsarixTimeStamp.Extract(" ", string.Empty);
             var secondTimeStamp = time.Extract(string.Empty, ":");

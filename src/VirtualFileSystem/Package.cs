@@ -165,8 +165,10 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                         Size = (uint)data.Length,
                         Chunk = new PackageChunk
                         {
-                            CharCount = (uint)path.Length,
-                            ChunkLenght = (uint)(20 + path.Length + 1 + data.Length),
+                            // The name is written as given, a byte a character, then its
+                            // terminator.
+                            CharCount = (uint)(fileName.Length + 1),
+                            ChunkLenght = (uint)(20 + fileName.Length + 1),
                             CompressedSize = 0,
                             DataSize = (uint)data.Length,
                             PackageChunkSize = 0,
@@ -236,7 +238,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 
         /// <summary>
         /// Writes a full new package to a temp file and replaces the original, so a failure partway
-        /// leaves the old file in place.
+        /// leaves the old file in place; the failure is thrown on to the caller.
         /// </summary>
         public void Flush()
         {
@@ -279,17 +281,17 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 // Reopens read-only so later reads come from the new file.
                 OpenPackage();
             }
-            catch (Exception)
+            finally
             {
-            }
+                // Runs on success, failure and the early return, so the temp file is never left
+                // behind and a later flush can run.
+                if (File.Exists(tempFile))
+                {
+                    File.Delete(tempFile);
+                }
 
-            // Runs on success and failure, so the temp file is never left behind.
-            if (File.Exists(tempFile))
-            {
-                File.Delete(tempFile);
+                _flushInProgress = false;
             }
-
-            _flushInProgress = false;
         }
 
         private void WriteFiles(Stream stream, int position)
@@ -386,8 +388,9 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
             // ReSharper disable once InvertIf
             if (_tableOfContents != null)
             {
-                // Changes are saved on dispose only when some entry is dirty.
-                if (_tableOfContents.Any(x => (x.Value != null) && x.Value.IsDirty))
+                // Changes are saved on dispose when some entry is dirty or was deleted: a deletion
+                // leaves the table smaller than the header's count until the next write or flush.
+                if (_tableOfContents.Any(x => (x.Value != null) && x.Value.IsDirty) || (_packageHeader != null && _packageHeader.FileCount != _tableOfContents.Count))
                 {
                     Flush();
                 }

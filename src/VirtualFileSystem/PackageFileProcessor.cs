@@ -144,9 +144,13 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// The disposed package is let go, so the next call opens the package from source again.
+        /// </summary>
         public void Dispose()
         {
             _package?.Dispose();
+            _package = null;
         }
 
         public void Delete(string source, string filePath)

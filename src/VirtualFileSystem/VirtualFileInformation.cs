@@ -7,7 +7,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
     public class VirtualFileInformation
     {
         /// <summary>
-        /// When this entity is set, path and size come from it and the values stored here are
+        /// When this entity is set, path, size and type come from it and the values stored here are
         /// ignored.
         /// </summary>
         private readonly IVirtualFileSystemEntity _virtualFileSystemEntity;
@@ -62,6 +62,6 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         /// <value>
         /// The type.
         /// </value>
-        public VirtualFileSystemEntityType Type => _virtualFileSystemEntity.EntityType;
+        public VirtualFileSystemEntityType Type => _virtualFileSystemEntity?.EntityType ?? _type;
     }
 }

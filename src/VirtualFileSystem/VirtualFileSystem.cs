@@ -46,14 +46,20 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         private ConcurrentBag<VirtualFileSystemTask> _virtualFileSystemTasks = new ConcurrentBag<VirtualFileSystemTask>();
         /// <summary>
         /// One dictionary per layer, keyed by the lowercased path relative to BasePath, beginning
-        /// with a backslash.
+        /// with a backslash. The load task, the watcher's callbacks and the public methods use
+        /// them at the same time.
         /// </summary>
-        private ConcurrentDictionary<VirtualFileSystemEntityType, Dictionary<string, IVirtualFileSystemEntity>> _tableOfContents = new ConcurrentDictionary<VirtualFileSystemEntityType, Dictionary<string, IVirtualFileSystemEntity>>();
+        private ConcurrentDictionary<VirtualFileSystemEntityType, ConcurrentDictionary<string, IVirtualFileSystemEntity>> _tableOfContents = new ConcurrentDictionary<VirtualFileSystemEntityType, ConcurrentDictionary<string, IVirtualFileSystemEntity>>();
 
         /// <summary>
         /// Serialises watcher callbacks, which can arrive on different threads at once.
         /// </summary>
         private readonly object _lockObject = new object();
+
+        /// <summary>
+        /// Lets one caller at a time wait for the load task and clear it.
+        /// </summary>
+        private readonly object _loadLock = new object();
 
         public VirtualFileSystem()
         {
@@ -321,7 +327,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
             });
         }
 
-        private void ProcessPackage(string file, Dictionary<string, IVirtualFileSystemEntity> entities)
+        private void ProcessPackage(string file, ConcurrentDictionary<string, IVirtualFileSystemEntity> entities)
         {
             // The archive's file name without extension becomes its virtual folder, so "data.pak"
             // items sit under "\data".
@@ -342,7 +348,7 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
             }
         }
 
-        private void ProcessPackageItemEntity(string virtualFolderName, PackageFile packageFile, string file, Package package, Dictionary<string, IVirtualFileSystemEntity> entities)
+        private void ProcessPackageItemEntity(string virtualFolderName, PackageFile packageFile, string file, Package package, ConcurrentDictionary<string, IVirtualFileSystemEntity> entities)
         {
             // Only plain ".pak" archives reach this layer; "pak_" files belong to the
             // single-packed layer.
@@ -360,14 +366,14 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 EntityType = VirtualFileSystemEntityType.PackageItemEntity
             };
 
-            // Removing before Add stops Dictionary.Add from throwing when a file is processed
-            // again. waitForLoad is false because this runs inside the load task.
+            // A file processed again replaces its entry, also where the watcher adds the same path
+            // while the load task runs. waitForLoad is false because this runs inside the load task.
             RemoveEntityFromToc(singleEntity.Path.ToLower(), VirtualFileSystemEntityType.PackageItemEntity, false);
 
-            entities.Add(singleEntity.Path.ToLower(), singleEntity);
+            entities[singleEntity.Path.ToLower()] = singleEntity;
         }
 
-        private void ProcessSinglePackedEntity(string file, Dictionary<string, IVirtualFileSystemEntity> entities)
+        private void ProcessSinglePackedEntity(string file, ConcurrentDictionary<string, IVirtualFileSystemEntity> entities)
         {
             if (Path.GetExtension(file.ToLower()) == ".pak" || !Path.GetFileName(file.ToLower()).StartsWith("pak_"))
             {
@@ -385,10 +391,10 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
             };
 
             RemoveEntityFromToc(singleEntity.Path.ToLower(), VirtualFileSystemEntityType.SinglePackedEntity, false);
-            entities.Add(singleEntity.Path.ToLower(), singleEntity);
+            entities[singleEntity.Path.ToLower()] = singleEntity;
         }
 
-        private void ProcessUnderlyingFileSystemEntity(string file, Dictionary<string, IVirtualFileSystemEntity> entities)
+        private void ProcessUnderlyingFileSystemEntity(string file, ConcurrentDictionary<string, IVirtualFileSystemEntity> entities)
         {
             if (Path.GetExtension(file.ToLower()) == ".pak" || Path.GetFileName(file.ToLower()).StartsWith("pak_"))
             {
@@ -403,17 +409,17 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
                 EntityType = VirtualFileSystemEntityType.UnderlyingFileSystemEntity
             };
             RemoveEntityFromToc(singleEntity.Path.ToLower(), VirtualFileSystemEntityType.UnderlyingFileSystemEntity, false);
-            entities.Add(singleEntity.Path.ToLower(), singleEntity);
+            entities[singleEntity.Path.ToLower()] = singleEntity;
         }
         /// <summary>
         /// Creates the layer dictionary if it is missing, then binds the task to it so the task
         /// fills the live table.
         /// </summary>
-        private void AddTask(VirtualFileSystemEntityType type, Action<Dictionary<string, IVirtualFileSystemEntity>> action)
+        private void AddTask(VirtualFileSystemEntityType type, Action<ConcurrentDictionary<string, IVirtualFileSystemEntity>> action)
         {
             if (!_tableOfContents.ContainsKey(type))
             {
-                _tableOfContents.AddOrUpdate(type, new Dictionary<string, IVirtualFileSystemEntity>(), (_, x) => x);
+                _tableOfContents.AddOrUpdate(type, new ConcurrentDictionary<string, IVirtualFileSystemEntity>(), (_, x) => x);
             }
 
             var entities = _tableOfContents[type];
@@ -549,14 +555,14 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 
             if (layer == VirtualFileSystemEntityType.None)
             {
-                _tableOfContents[VirtualFileSystemEntityType.UnderlyingFileSystemEntity].Remove(abc);
-                _tableOfContents[VirtualFileSystemEntityType.SinglePackedEntity].Remove(abc);
-                _tableOfContents[VirtualFileSystemEntityType.PackageItemEntity].Remove(abc);
+                _tableOfContents[VirtualFileSystemEntityType.UnderlyingFileSystemEntity].TryRemove(abc, out _);
+                _tableOfContents[VirtualFileSystemEntityType.SinglePackedEntity].TryRemove(abc, out _);
+                _tableOfContents[VirtualFileSystemEntityType.PackageItemEntity].TryRemove(abc, out _);
                 return;
             }
             else
             {
-                _tableOfContents[layer].Remove(abc);
+                _tableOfContents[layer].TryRemove(abc, out _);
             }
         }
 
@@ -565,11 +571,14 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         /// </summary>
         private void WaitForLoad()
         {
-            if (_loadTask != null)
+            lock (_loadLock)
             {
-                _loadTask.Wait();
-                _loadTask.Dispose();
-                _loadTask = null;
+                if (_loadTask != null)
+                {
+                    _loadTask.Wait();
+                    _loadTask.Dispose();
+                    _loadTask = null;
+                }
             }
         }
 

@@ -42,8 +42,8 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
         public void Dispose()
         {
             // The processor is shared through Processor, so its state ends here; later calls throw
-            // because Processor is null.
-            Processor.Dispose();
+            // because Processor is null, but a second Dispose does nothing.
+            Processor?.Dispose();
             Processor = null;
         }
 

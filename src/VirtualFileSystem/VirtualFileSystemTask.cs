@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace Ixsarix.Pegasus.IO.VirtualFileSystem
 {
@@ -9,13 +9,13 @@ namespace Ixsarix.Pegasus.IO.VirtualFileSystem
     /// </summary>
     public class VirtualFileSystemTask : IDisposable
     {
-        private Action<Dictionary<string, IVirtualFileSystemEntity>> _action;
-        private Dictionary<string, IVirtualFileSystemEntity> _fileSystemEntities;
+        private Action<ConcurrentDictionary<string, IVirtualFileSystemEntity>> _action;
+        private ConcurrentDictionary<string, IVirtualFileSystemEntity> _fileSystemEntities;
         public Guid Identifier { get; private set; }
 
         public bool IsCompleted { get; protected set; }
 
-        public VirtualFileSystemTask(Action<Dictionary<string, IVirtualFileSystemEntity>> action, Dictionary<string, IVirtualFileSystemEntity> fileSystemEntities)
+        public VirtualFileSystemTask(Action<ConcurrentDictionary<string, IVirtualFileSystemEntity>> action, ConcurrentDictionary<string, IVirtualFileSystemEntity> fileSystemEntities)
         {
             Identifier = Guid.NewGuid();
             this._action = action;

@@ -11,14 +11,14 @@ namespace Ixsarix.Pegasus.IO.Tests
     using Xunit;
 
     /// <summary>
-    /// The parsers turn "." into "," before float.Parse, so they run under a culture with a comma
-    /// decimal separator, on the timer's threads too.
+    /// The parsers run under a culture whose decimal separator is a dot, on the timer's threads
+    /// too, where the comma they turn the dot into must not be read as a group separator.
     /// </summary>
     public class ParserTests : TestFolder
     {
         public ParserTests()
         {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("en-US");
         }
 
         [Fact]
@@ -124,13 +124,13 @@ namespace Ixsarix.Pegasus.IO.Tests
             File.WriteAllText(file, "<html><body><div>Server version: 241</div>" +
                                     "<div class='newshl'>First</div><div class='newstxt'>Line one<br />Line two</div><div class='newsfoot'>03/15/2010 10:30pm</div>" +
                                     "<div class='newshl'>Second</div><div class='newstxt'>Text</div><div class='newsfoot'>16.03.2010 18:05</div>" +
-                                    "<div class='newshl'>Third</div><div class='newstxt'>More</div><div class='newsfoot'>03/17/2010 12:15am</div></body></html>", Encoding.Default);
+                                    "<div class='newshl'>Third</div><div class='newstxt'>More</div><div class='newsfoot'>03/03/2010 12:15am</div></body></html>", Encoding.Default);
 
             var items = new LauncherNewsParser().Parse(file).ToList();
 
             Assert.Equal(new[] { "First", "Second", "Third" }, items.Select(item => item.Title));
             Assert.Equal(new[] { "Line one" + Environment.NewLine + "Line two", "Text", "More" }, items.Select(item => item.Content));
-            Assert.Equal(new[] { new DateTime(2010, 3, 15, 22, 30, 0), new DateTime(2010, 3, 16, 18, 5, 0), new DateTime(2010, 3, 17, 0, 15, 0) }, items.Select(item => item.TimeStamp));
+            Assert.Equal(new[] { new DateTime(2010, 3, 15, 22, 30, 0), new DateTime(2010, 3, 16, 18, 5, 0), new DateTime(2010, 3, 3, 0, 15, 0) }, items.Select(item => item.TimeStamp));
             Assert.All(items, item => Assert.Equal(241, item.PatchLevel));
         }
 

@@ -5,6 +5,7 @@ namespace Ixsarix.Pegasus.IO.Tests
     using System.IO;
     using System.Linq;
     using System.Text;
+    using System.Threading.Tasks;
 
     using Ixsarix.Pegasus.IO.VirtualFileSystem;
     using Xunit;
@@ -23,6 +24,8 @@ namespace Ixsarix.Pegasus.IO.Tests
             var file = Path.Combine(Folder, "test.pak");
             using (var package = new Package(file))
             {
+                // A flush with nothing to write leaves the later ones working.
+                package.Flush();
                 package.WriteFileContent("first.txt", Bytes("first content"));
                 package.WriteFileContent(@"Docs\Readme.txt", Bytes("read me"));
             }
@@ -35,16 +38,33 @@ namespace Ixsarix.Pegasus.IO.Tests
                 Assert.Null(package.ReadFileContent("unknown.txt"));
 
                 package.DeleteFile("first.txt");
-                package.WriteFileContent("second.txt", Bytes("second"));
+                package.WriteFileContent(@"\second.txt", Bytes("second"));
                 package.Flush();
             }
 
             var reopened = new Package(file);
             Assert.Equal(new[] { @"\docs\readme.txt:7", @"\second.txt:6" }, Entries(reopened));
             Assert.Equal("read me", Text(reopened.ReadFileContent(@"docs\readme.txt")));
-            Assert.Equal("second", Text(reopened.ReadFileContent("second.txt")));
+            Assert.Equal("second", Text(reopened.ReadFileContent(@"\second.txt")));
+            // A deletion alone is saved on dispose.
+            reopened.DeleteFile(@"\second.txt");
             reopened.Dispose();
-            Assert.Throws<InvalidOperationException>(() => reopened.ReadFileContent("second.txt"));
+            Assert.Throws<InvalidOperationException>(() => reopened.ReadFileContent(@"\second.txt"));
+
+            // After a read that fails, here on a path without its archive folder, the processor
+            // opens the archive again.
+            var processor = new PackageFileProcessor();
+            Assert.Null(processor.Get(file, "readme.txt"));
+            Assert.Equal("read me", Text(processor.Get(file, @"\test\docs\readme.txt")));
+            using (var package = new Package(file))
+            {
+                Assert.Equal(new[] { @"\docs\readme.txt:7" }, Entries(package));
+            }
+
+            // A flush that fails, here into a missing folder, is reported.
+            var unsaved = new Package(Path.Combine(Folder, "missing", "test.pak"));
+            unsaved.WriteFileContent("first.txt", Bytes("first content"));
+            Assert.ThrowsAny<IOException>(() => unsaved.Flush());
         }
 
         [Fact]
@@ -131,9 +151,19 @@ namespace Ixsarix.Pegasus.IO.Tests
         public void VirtualFileSystemFollowsExternalChanges()
         {
             File.WriteAllText(Path.Combine(Folder, "old.txt"), "old");
+            // Enough files that the scan still runs when the lookups below start.
+            for (var i = 0; i < 200; i++)
+            {
+                File.WriteAllText(Path.Combine(Folder, $"more{i}.txt"), "more");
+            }
             var changes = new BlockingCollection<VirtualFileSystemEntityChangedEventArgs>();
             using (var fileSystem = new VirtualFileSystem(Folder, false, true))
             {
+                // Lookups from several threads at once all wait for the scan. They read no file, as
+                // a read raises a change of the file's access time.
+                var lookups = Enumerable.Range(0, 8).Select(_ => Task.Factory.StartNew(() => fileSystem.GetSourceFileName("old.txt"), TaskCreationOptions.LongRunning)).ToArray();
+                Assert.All(lookups, lookup => Assert.Equal(Path.Combine(Folder, "old.txt"), lookup.Result));
+
                 fileSystem.OnEntityHasChanged += (sender, e) => changes.Add(e);
                 fileSystem.Set("old.txt", Bytes("old"));
                 fileSystem.Set("brandnew.txt", Bytes("brand new"));
